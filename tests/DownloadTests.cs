@@ -15,9 +15,10 @@ public class DownloadTests
     public async Task DownloadsTheTargetingPackAndShowsEachFilesResult()
     {
         var root = Directory.CreateTempSubdirectory().FullName;
-        var wanted = Directory.CreateDirectory(Path.Combine(root, "packages", "Microsoft.Net.4.5.TargetingPack")).FullName;
-        Directory.CreateDirectory(Path.Combine(root, "packages", "Microsoft.Net.4.8.TargetingPack"));
-        File.WriteAllText(Path.Combine(root, "packages", "Microsoft.Net.4.8.TargetingPack", "other.msi"), "x");
+        var packages = Path.Combine(root, "packages");
+        var wanted = Directory.CreateDirectory(Path.Combine(packages, "Microsoft.Net.4.5.TargetingPack")).FullName;
+        var unwanted = Directory.CreateDirectory(Path.Combine(packages, "Microsoft.Net.4.8.TargetingPack")).FullName;
+        File.WriteAllText(Path.Combine(unwanted, "other.msi"), "x");
         var payload = new byte[300 * 1024];
         Random.Shared.NextBytes(payload);
         File.WriteAllBytes(Path.Combine(wanted, "netfx.cab"), payload);
@@ -30,7 +31,7 @@ public class DownloadTests
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         var stubScript = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/vs_channel_server.py"));
-        using var stub = Process.Start("python3", new[] { stubScript, Path.Combine(root, "packages"), port.ToString() });
+        using var stub = Process.Start("python3", new[] { stubScript, packages, port.ToString() });
         var socket = $"vs2022net45-test-{port}";
         try
         {
