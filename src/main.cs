@@ -68,21 +68,26 @@ internal class ConsoleProgressReporter : IProgress<DownloadProgressReport>
 
     public void MarkAsComplete()
     {
-        _isComplete = true;
         // The timer is stopped before the final draw, so this last draw shows the final state of
         // every line.
         _timer.Dispose();
-        DrawProgress();
-        // This leaves the cursor below the progress block, so later output does not overwrite it.
-        Console.SetCursorPosition(0, _startLine + _orderedKeys.Count);
+        // A timer callback may still be queued or running, so the final draw and the flag are set
+        // under the console lock; a later callback sees the flag and draws nothing.
+        lock (_consoleLock)
+        {
+            DrawProgress();
+            // This leaves the cursor below the progress block, so later output does not overwrite it.
+            Console.SetCursorPosition(0, _startLine + _orderedKeys.Count);
+            _isComplete = true;
+        }
     }
 
     private void DrawProgress()
     {
-        if (_isComplete && _timer == null) return;
-
         lock (_consoleLock)
         {
+            if (_isComplete) return;
+
             // The cursor position is saved and restored, so other console writes continue where
             // they were.
             int originalTop = Console.CursorTop;
@@ -172,7 +177,7 @@ internal class ConsoleProgressReporter : IProgress<DownloadProgressReport>
         string[] suffix = { "B", "KB", "MB", "GB" };
         // This gives 1024^3 = 1,073,741,824 bytes.
         long max = (long)(Math.Pow(1024, suffix.Length - 1));
-        if (bytes > max) return $"> {max / Math.Pow(1024, suffix.Length - 2):_} {suffix.Last()}";
+        if (bytes > max) return $"> {max / Math.Pow(1024, suffix.Length - 1):0} {suffix.Last()}";
 
         long i = 0;
         double dblSByte = bytes;
