@@ -180,13 +180,13 @@ internal class ConsoleProgressReporter : IProgress<DownloadProgressReport>
         if (bytes > max) return $"> {max / Math.Pow(1024, suffix.Length - 1):0} {suffix.Last()}";
 
         long i = 0;
-        double dblSByte = bytes;
+        double size = bytes;
         // For example, 1536 bytes becomes "1.5 KB".
-        while (dblSByte >= 1024 && i < suffix.Length - 1)
+        while (size >= 1024 && i < suffix.Length - 1)
         {
-            dblSByte /= 1024;
+            size /= 1024;
             i++;
         }
-        return $"{dblSByte:0.##} {suffix[i]}";
+        return $"{size:0.##} {suffix[i]}";
     }
 }
